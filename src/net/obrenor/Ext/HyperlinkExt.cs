@@ -1,0 +1,47 @@
+using System;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Navigation;
+
+namespace net.obrenor.Ext
+{
+	public static partial class HyperlinkExt
+	{
+		public static readonly DependencyProperty cProcessStartUri_bProperty;
+
+		static HyperlinkExt()
+		{
+			cProcessStartUri_bProperty = DependencyProperty.RegisterAttached("cProcessStartUri_b", typeof(bool), typeof(HyperlinkExt), new PropertyMetadata(false, new PropertyChangedCallback(InstanceHolder.Instance.lx)));
+		}
+
+		public static bool GetcProcessStartUri_b(DependencyObject ùdo)
+		{
+			return (bool)ùdo.GetValue(cProcessStartUri_bProperty);
+		}
+
+		public static void SetcProcessStartUri_b(DependencyObject ùdo, bool value)
+		{
+			// Writing only on a change avoids setting a local value when the value already
+			// matches.
+			if (value != GetcProcessStartUri_b(ùdo))
+			{
+				ùdo.SetValue(cProcessStartUri_bProperty, value);
+			}
+		}
+
+		private static void OnRequestNavigate(object sender, RequestNavigateEventArgs e)
+		{
+			// On .NET Framework, Process.Start with a URL string goes through the shell, so the
+			// link opens in the default browser.
+			Process.Start(e.Uri.AbsoluteUri);
+			// Marking the event handled stops the hyperlink from also trying its own navigation.
+			e.Handled = true;
+		}
+
+		[Serializable]
+		private sealed partial class InstanceHolder
+		{
+			public static readonly InstanceHolder Instance = new InstanceHolder();
+		}
+	}
+}
