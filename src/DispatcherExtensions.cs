@@ -99,9 +99,27 @@ public static partial class DispatcherExtensions {
             // once.
             dispatcher.BeginInvoke(continuation);
         }
+        public bool IsCompleted {
+            get {
+                return IsOnDispatcherThread();
+            }
+        }
+        public void GetResult() {
+        }
+        public bool IsOnDispatcherThread() {
+            return dispatcher.CheckAccess();
+        }
     }
     private sealed partial class ActionRunner {
         public System.Action action;
         public System.Threading.Tasks.TaskCompletionSource<bool> completionSource;
+        internal void Run() {
+            try {
+                action();
+                completionSource.TrySetResult(true);
+            } catch (System.Exception ex) {
+                completionSource.TrySetException(ex);
+            }
+        }
     }
 }

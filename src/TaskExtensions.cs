@@ -408,11 +408,17 @@ public static class TaskExtensions
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public TaskAwaitable(Task task) => this.awaiter = new TaskAwaiter2(task);
 
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public TaskAwaiter2 GetAwaiter() => awaiter;
+
         public struct TaskAwaiter2 : INotifyCompletion
         {
             readonly Task task;
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             public TaskAwaiter2(Task task) { this.task = task; }
+            public bool IsCompleted => task.IsCompleted;
+            [MethodImpl(MethodImplOptions.AggressiveInlining)]
+            public void GetResult() => task.GetAwaiter().GetResult();
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             public void OnCompleted(Action continuation)
             {
@@ -448,6 +454,24 @@ public static class TaskExtensions
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public TaskAwaiter2 GetAwaiter2() => awaiter;
+
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public Awaiter GetAwaiter() => new Awaiter(awaiter);
+
+        /// <summary>
+        /// The await pattern's view of TaskAwaiter2, going through its IsCompleted() and GetResult3()
+        /// </summary>
+        public struct Awaiter : INotifyCompletion
+        {
+            readonly TaskAwaiter2 awaiter;
+            [MethodImpl(MethodImplOptions.AggressiveInlining)]
+            public Awaiter(TaskAwaiter2 awaiter) => this.awaiter = awaiter;
+            public bool IsCompleted => awaiter.IsCompleted();
+            [MethodImpl(MethodImplOptions.AggressiveInlining)]
+            public TResult GetResult() => awaiter.GetResult3();
+            [MethodImpl(MethodImplOptions.AggressiveInlining)]
+            public void OnCompleted(Action continuation) => awaiter.OnCompleted(continuation);
+        }
 
         public struct TaskAwaiter2 : INotifyCompletion
         {

@@ -126,6 +126,16 @@ namespace App
 			AllowDrop = true;
 		}
 
+		private void mz()
+		{
+			if (foundFiles.Count > 0)
+			{
+				// Process.Start with a file path goes through the shell, so the file opens in its
+				// default program.
+				Process.Start(foundFiles[random.Next(foundFiles.Count)]);
+			}
+		}
+
 		[GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
 		[DebuggerNonUserCode]
 		public void InitializeComponent()

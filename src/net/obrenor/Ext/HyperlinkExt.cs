@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Windows;
+using System.Windows.Documents;
 using System.Windows.Navigation;
 
 namespace net.obrenor.Ext
@@ -42,6 +43,23 @@ namespace net.obrenor.Ext
 		private sealed partial class InstanceHolder
 		{
 			public static readonly InstanceHolder Instance = new InstanceHolder();
+
+			internal void lx(DependencyObject ùdo, DependencyPropertyChangedEventArgs e)
+			{
+				var hyperlink = ùdo as Hyperlink;
+				if (hyperlink == null)
+				{
+					return;
+				}
+				if ((bool)e.NewValue)
+				{
+					hyperlink.RequestNavigate += OnRequestNavigate;
+				}
+				else
+				{
+					hyperlink.RequestNavigate -= OnRequestNavigate;
+				}
+			}
 		}
 	}
 }

@@ -1,0 +1,25 @@
+public static class AnimationHelpers {
+    /// <summary>
+    /// Awaiting either one continues on a thread-pool thread; "await dispatcher" comes back.
+    /// </summary>
+    public static readonly AnimationHelpers.ThreadPoolAwaitable defaultEnumerator = new AnimationHelpers.ThreadPoolAwaitable();
+    public static readonly AnimationHelpers.ThreadPoolAwaitable AnimationRunner = new AnimationHelpers.ThreadPoolAwaitable();
+    public static void Run(System.Action action) {
+        System.Threading.ThreadPool.QueueUserWorkItem(state => action());
+    }
+    public struct ThreadPoolAwaitable : System.Runtime.CompilerServices.INotifyCompletion {
+        public AnimationHelpers.ThreadPoolAwaitable GetAwaiter() {
+            return this;
+        }
+        public bool IsCompleted {
+            get {
+                return false;
+            }
+        }
+        public void OnCompleted(System.Action continuation) {
+            AnimationHelpers.Run(continuation);
+        }
+        public void GetResult() {
+        }
+    }
+}

@@ -1,0 +1,3 @@
+public interface IHandler<T> {
+    void Handle(T item);
+}
