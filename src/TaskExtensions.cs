@@ -178,9 +178,9 @@ public static class TaskExtensions
 
     /// <summary>
     /// GetResult rethrows the original exception instead of wrapping it in AggregateException as
-    /// Task.Wait does.
+    /// Task.Wait does; named Wait2 so that task.Wait2() is not bound to the instance Task.Wait.
     /// </summary>
-    public static void Wait(this Task task) => task.GetAwaiter().GetResult();
+    public static void Wait2(this Task task) => task.GetAwaiter().GetResult();
     public static R GetResult2<R>(this Task<R> task) => task.GetAwaiter().GetResult();
 
     // 在调用线程上同步执行任务的调度器

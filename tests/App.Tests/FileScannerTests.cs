@@ -40,7 +40,7 @@ public class FileScannerTests : IDisposable
             await TaskExtensions.AsAwaitable(FileScanner.ScanFiles<bool>(Path.Combine(root, "top.txt"), onFileFound, false, null, default(CancellationToken)));
         }
 
-        TaskExtensions.Wait(ProcessDroppedFiles());
+        ProcessDroppedFiles().Wait2();
 
         Assert.Equal(new[] { "deep.txt", "mid.log", "top.txt", "top.txt" }, found.OrderBy(n => n).ToArray());
         Assert.All(threads, thread => Assert.True(thread != caller && thread.IsThreadPoolThread));

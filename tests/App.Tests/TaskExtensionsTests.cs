@@ -80,6 +80,6 @@ public class TaskExtensionsTests
         Assert.Equal(4, TaskExtensions.RunSafely(() => 4).GetResult2());
 
         Assert.Same(error, Assert.Throws<InvalidOperationException>(() => safe.GetResult2()));
-        Assert.Same(error, Assert.Throws<InvalidOperationException>(() => TaskExtensions.Wait(safe)));
+        Assert.Same(error, Assert.Throws<InvalidOperationException>(() => safe.Wait2()));
     }
 }
