@@ -121,12 +121,12 @@ namespace App
 			};
 			imageYTransform.BeginAnimation(TranslateTransform.YProperty, animation);
 			await AnimationHelpers.AnimationRunner;
-			mz();
+			OpenRandomFile();
 			await Dispatcher;
 			AllowDrop = true;
 		}
 
-		private void mz()
+		private void OpenRandomFile()
 		{
 			if (foundFiles.Count > 0)
 			{
