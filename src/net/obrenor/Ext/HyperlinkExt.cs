@@ -12,21 +12,21 @@ namespace net.obrenor.Ext
 
 		static HyperlinkExt()
 		{
-			cProcessStartUri_bProperty = DependencyProperty.RegisterAttached("cProcessStartUri_b", typeof(bool), typeof(HyperlinkExt), new PropertyMetadata(false, new PropertyChangedCallback(InstanceHolder.Instance.lx)));
+			cProcessStartUri_bProperty = DependencyProperty.RegisterAttached("cProcessStartUri_b", typeof(bool), typeof(HyperlinkExt), new PropertyMetadata(false, new PropertyChangedCallback(InstanceHolder.Instance.OnProcessStartUriChanged)));
 		}
 
-		public static bool GetcProcessStartUri_b(DependencyObject ùdo)
+		public static bool GetcProcessStartUri_b(DependencyObject dependencyObject)
 		{
-			return (bool)ùdo.GetValue(cProcessStartUri_bProperty);
+			return (bool)dependencyObject.GetValue(cProcessStartUri_bProperty);
 		}
 
-		public static void SetcProcessStartUri_b(DependencyObject ùdo, bool value)
+		public static void SetcProcessStartUri_b(DependencyObject dependencyObject, bool value)
 		{
 			// Writing only on a change avoids setting a local value when the value already
 			// matches.
-			if (value != GetcProcessStartUri_b(ùdo))
+			if (value != GetcProcessStartUri_b(dependencyObject))
 			{
-				ùdo.SetValue(cProcessStartUri_bProperty, value);
+				dependencyObject.SetValue(cProcessStartUri_bProperty, value);
 			}
 		}
 
@@ -44,9 +44,9 @@ namespace net.obrenor.Ext
 		{
 			public static readonly InstanceHolder Instance = new InstanceHolder();
 
-			internal void lx(DependencyObject ùdo, DependencyPropertyChangedEventArgs e)
+			internal void OnProcessStartUriChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs e)
 			{
-				var hyperlink = ùdo as Hyperlink;
+				var hyperlink = dependencyObject as Hyperlink;
 				if (hyperlink == null)
 				{
 					return;
