@@ -1,9 +1,8 @@
 public static class AnimationHelpers {
     /// <summary>
-    /// Awaiting either one continues on a thread-pool thread; "await dispatcher" comes back.
+    /// Awaiting it continues on a thread-pool thread; "await dispatcher" comes back.
     /// </summary>
-    public static readonly AnimationHelpers.ThreadPoolAwaitable defaultEnumerator = new AnimationHelpers.ThreadPoolAwaitable();
-    public static readonly AnimationHelpers.ThreadPoolAwaitable AnimationRunner = new AnimationHelpers.ThreadPoolAwaitable();
+    public static readonly AnimationHelpers.ThreadPoolAwaitable SwitchToThreadPool = new AnimationHelpers.ThreadPoolAwaitable();
     public static void Run(System.Action action) {
         System.Threading.ThreadPool.QueueUserWorkItem(state => action());
     }

@@ -95,7 +95,7 @@ namespace App
 
 		private async void ProcessDroppedFiles(IEnumerator<string> files)
 		{
-			await AnimationHelpers.defaultEnumerator;
+			await AnimationHelpers.SwitchToThreadPool;
 			if (files.MoveNext())
 			{
 				await TaskExtensions.AsAwaitable(FileScanner.ScanFiles<bool>(files.Current, OnFileFound, false, null, default(CancellationToken)));
@@ -120,7 +120,7 @@ namespace App
 				EasingFunction = new BounceEase {EasingMode = EasingMode.EaseOut}
 			};
 			imageYTransform.BeginAnimation(TranslateTransform.YProperty, animation);
-			await AnimationHelpers.AnimationRunner;
+			await AnimationHelpers.SwitchToThreadPool;
 			OpenRandomFile();
 			await Dispatcher;
 			AllowDrop = true;

@@ -34,7 +34,7 @@ public class FileScannerTests : IDisposable
         };
         async Task ProcessDroppedFiles()
         {
-            await AnimationHelpers.defaultEnumerator;
+            await AnimationHelpers.SwitchToThreadPool;
             threads.Add(Thread.CurrentThread);
             await TaskExtensions.AsAwaitable(FileScanner.ScanFiles<bool>(root, onFileFound, false, null, default(CancellationToken)));
             await TaskExtensions.AsAwaitable(FileScanner.ScanFiles<bool>(Path.Combine(root, "top.txt"), onFileFound, false, null, default(CancellationToken)));
