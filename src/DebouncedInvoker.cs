@@ -33,7 +33,7 @@ public sealed class DebouncedInvoker {
             // Only the first request while idle starts a cycle; later ones just set pending.
             if (idle) {
                 idle = false;
-                AnimationHelpers.Run(new System.Action(RunCycle));
+                AnimationHelpers.Run(RunCycle);
                 return;
             }
             pending = true;

@@ -83,12 +83,9 @@ public static class TaskExtensions
         stateMachine.tasks = tasks;
         stateMachine.builder = AsyncTaskMethodBuilder<R>.Create();
         stateMachine.state = -1;
-        // Start takes the builder from a local copy while the machine is passed by ref; the
-        // returned Task comes from the machine's own builder.
-        var builder = stateMachine.builder;
         // Start runs MoveNext synchronously until the first incomplete await, so an already
         // finished task completes the returned task before this method returns.
-        builder.Start(ref stateMachine);
+        stateMachine.builder.Start(ref stateMachine);
         return stateMachine.builder.Task;
     }
 
@@ -105,8 +102,7 @@ public static class TaskExtensions
         stateMachine.builder = AsyncTaskMethodBuilder<T>.Create();
         // State -1 means not started; the first MoveNext call creates the race.
         stateMachine.state = -1;
-        var builder = stateMachine.builder;
-        builder.Start(ref stateMachine);
+        stateMachine.builder.Start(ref stateMachine);
         return stateMachine.builder.Task;
     }
 
@@ -122,8 +118,7 @@ public static class TaskExtensions
         stateMachine.delayMilliseconds = delayMilliseconds;
         stateMachine.builder = AsyncTaskMethodBuilder.Create();
         stateMachine.state = -1;
-        var builder = stateMachine.builder;
-        builder.Start(ref stateMachine);
+        stateMachine.builder.Start(ref stateMachine);
         return stateMachine.builder.Task;
     }
 
@@ -494,7 +489,7 @@ public static class TaskExtensions
                 }
                 else
                 {
-                    ((Task)task).ContinueWith(z =>
+                    task.ContinueWith(z =>
                     {
                         continuation();
                     }, CancellationToken.None, TaskContinuationOptions.None, SynchronousTaskScheduler.Instance);

@@ -36,7 +36,7 @@ public class TaskExtensionsTests
         Assert.Equal(3, await Task.FromResult(3).WithTimeout<int, TimeoutException>(20));
         await Assert.ThrowsAsync<FormatException>(() => TaskExtensions.FromException2<int>(new FormatException()).WithTimeout<int, TimeoutException>(1000));
 
-        await Assert.ThrowsAsync<TimeoutException>(() => ((Task)Never()).WithTimeout2<TimeoutException>(20));
+        await Assert.ThrowsAsync<TimeoutException>(() => Never().WithTimeout2<TimeoutException>(20));
         await Task.Delay(5).WithTimeout2<TimeoutException>(1000);
     }
 
@@ -46,7 +46,7 @@ public class TaskExtensionsTests
         var cancellation = new CancellationTokenSource();
         var task = Never();
         var waiting = task.WithCancellation2(cancellation.Token);
-        var plain = ((Task)task).WithCancellation(cancellation.Token);
+        var plain = task.WithCancellation(cancellation.Token);
 
         cancellation.Cancel();
 

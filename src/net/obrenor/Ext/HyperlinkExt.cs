@@ -12,7 +12,7 @@ namespace net.obrenor.Ext
 
 		static HyperlinkExt()
 		{
-			cProcessStartUri_bProperty = DependencyProperty.RegisterAttached("cProcessStartUri_b", typeof(bool), typeof(HyperlinkExt), new PropertyMetadata(false, new PropertyChangedCallback(InstanceHolder.Instance.OnProcessStartUriChanged)));
+			cProcessStartUri_bProperty = DependencyProperty.RegisterAttached("cProcessStartUri_b", typeof(bool), typeof(HyperlinkExt), new PropertyMetadata(false, InstanceHolder.Instance.OnProcessStartUriChanged));
 		}
 
 		public static bool GetcProcessStartUri_b(DependencyObject dependencyObject)
