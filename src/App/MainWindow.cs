@@ -61,8 +61,7 @@ namespace App
 		private void OnFileFound(FileInfo file, object state)
 		{
 			foundFiles.Add(file.FullName);
-			var count = GetFileCount();
-			SetFileCount(count + 1);
+			SetFileCount(GetFileCount() + 1);
 		}
 
 		protected override void OnMouseEnter(MouseEventArgs e)
